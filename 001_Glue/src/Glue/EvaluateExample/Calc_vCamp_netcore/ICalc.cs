@@ -1,0 +1,8 @@
+namespace CSScriptEvaluatorExtensions
+{
+
+    public interface ICalc
+    {
+        int Sum(int a, int b);
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+using System.Collections;
+
+namespace LanraVik
+{
+    /// <summary>
+    /// This class is an implementation of the 'IComparer' interface.
+    /// </summary>
+    public class NumericComparer : IComparer
+    {
+        public NumericComparer()
+        {
+        }
+
+        // Only use on string type input.
+        public int Compare(Object x, Object y)
+        {
+            if(x is string && y is string)
+            {
+                return StringLogicalComparer.Compare((string)x, (string)y);
+            }
+            else
+                return -1;
+        }
+    }
+
+}
