@@ -101,6 +101,7 @@ namespace LanraVik
         /// <returns></returns>
 		public static int CreateNode(uint uniqueId, string name, string type, string description, t_writePortApp writeCallback)
 		{
+			LocalNode.Create(uniqueId, type);
 			return ZalneriaDll.create_node(uniqueId, name, type, description, writeCallback);
 		}
         /// <summary>

@@ -58,13 +58,13 @@ namespace WelviRex
             if (parentPort == ParentAddress)
                 parentPort = null;
 
-            ReadWriteType rwType = ReadWriteType.IO;
+            ReadWriteType rwType = ReadWriteType.ReadWrite;
             if (Mode == IOMode.Input)
-                rwType = ReadWriteType.Input;
+                rwType = ReadWriteType.WriteOnly;
             else if (Mode == IOMode.Output)
-                rwType = ReadWriteType.Output;
+                rwType = ReadWriteType.ReadOnly;
 
-            ZalneriaWrapper.AddPort(Name, Type, Description, new ReadWriteInfo(rwType), new LanraVik.ZalneriaDatatype(Datatype, false, false), ParentAddress, Address, WriteInitialValue, ForwardNetwrite, IsEvent, parentPort);
+            ZalneriaWrapper.AddPort(Name, Type, Description, new ReadWriteInfo(rwType), new LanraVik.ZalneriaDatatype((ZalneriaDatatypeKind)Datatype, false, false), ParentAddress, Address, WriteInitialValue, ForwardNetwrite, IsEvent, parentPort);
 
             foreach (var channel in Channels)
             {
@@ -443,9 +443,9 @@ namespace WelviRex
         public int GetPortLevel()
         {
             if (mParent == null)
-                return 1;
+                return 0;
             else
-                return mParent.GetPortLevel();
+                return mParent.GetPortLevel() + 1;
         }
         #endregion
 

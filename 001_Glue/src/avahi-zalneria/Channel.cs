@@ -56,7 +56,7 @@ namespace WelviRex
             Logger.Log(LogLevel.Debug, LOG_TAG, "Attaching channel '" + Name + "':" + Address + " to Port '" + Parent.Name + "':" + Parent.Address + (doNotSetAddress ? " softly." : "."));
             if (mDatatype != null)
             {
-                var tType = (new LanraVik.ZalneriaDatatype(mDatatype.Value, false, false)).Datatype;
+                var tType = (new LanraVik.ZalneriaDatatype((ZalneriaDatatypeKind)mDatatype.Value, false, false)).Datatype;
                 ZalneriaDll.add_channel_overrrideDatatype(mParent.Address, this.Address, Name, Unit, Min, Max, tType);
             }
             else
@@ -162,7 +162,7 @@ namespace WelviRex
 
         internal void OnChannelValueChangedZalneria(ushort length, IntPtr buffer)
         {
-            var type = new LanraVik.ZalneriaDatatype(GetDatatype(), false, false);
+            var type = new LanraVik.ZalneriaDatatype((ZalneriaDatatypeKind)GetDatatype(), false, false);
             int nrofBytes = type.NrOfBytes;
             int nrOfValues = 0;
             if (nrofBytes == 0)
@@ -357,7 +357,7 @@ namespace WelviRex
         {
             try
             {
-                var type = new LanraVik.ZalneriaDatatype(GetDatatype(), false, false);
+                var type = new LanraVik.ZalneriaDatatype((ZalneriaDatatypeKind)GetDatatype(), false, false);
                 var buffer = LocalNodeValue.ConvertValueToSendDataByteArray(type, value);
                 uint valueCount = 1;
                 if (type.Datatype == 0)
