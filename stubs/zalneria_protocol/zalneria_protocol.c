@@ -1,11 +1,11 @@
 /*
  * Plain stand-in for the native Zalneria protocol library (libzalneria_protocol), which cannot be had here.
  * It exports every function that LanraVik's ZalneriaDll imports and keeps the node in memory: its ports,
- * channels and their last values. It prints a line to standard output for each change, writes node.xml on
- * saveNode, and stands in for the network: from zalneria_init until zalneria_exit it listens on 127.0.0.1,
- * on the TCP port named by ZALNERIA_STANDIN_PORT (16501 when unset), for lines
- * "write <port> <channel> <value>", which it hands to the write callback as a write from another node.
- * It finds no remote nodes.
+ * channels and their last values. It prints a line to standard output for each change, writes the node
+ * and those values to node.xml on saveNode, and stands in for the network: from zalneria_init until
+ * zalneria_exit it listens on 127.0.0.1, on the TCP port named by ZALNERIA_STANDIN_PORT (16501 when
+ * unset), for lines "write <port> <channel> <value>", which it hands to the write callback as a write
+ * from another node would arrive. It finds no remote nodes.
  */
 #include <arpa/inet.h>
 #include <netinet/in.h>
@@ -153,18 +153,21 @@ static int decode(uint16_t datatype, const uint8_t *buf, uint32_t len, int32_t *
     return bits / 8;
 }
 
-static void print_value(uint16_t datatype, channel_t *c)
+/* The channel's last value as text, decoded by its datatype. */
+static char *format_value(uint16_t datatype, channel_t *c)
 {
-    if (bits_of(datatype) == 0)
-        say("value %u %u %s", c->port, c->address, c->text);
-    else if (datatype >> 7 & 1) {
+    char number[32];
+    if (c->text)
+        return copy(c->text);
+    if (datatype >> 7 & 1) {
         float f;
         memcpy(&f, &c->value, 4);
-        say("value %u %u %g", c->port, c->address, f);
+        snprintf(number, sizeof number, "%g", f);
     } else if (bits_of(datatype) == 32 && !(datatype & 1))
-        say("value %u %u %u", c->port, c->address, (uint32_t)c->value);
+        snprintf(number, sizeof number, "%u", (uint32_t)c->value);
     else
-        say("value %u %u %d", c->port, c->address, c->value);
+        snprintf(number, sizeof number, "%d", c->value);
+    return copy(number);
 }
 
 /* Stores len bytes of values from the channel on, spread over the port's following channels. */
@@ -185,7 +188,9 @@ static int write_values(uint16_t port, uint32_t channelStart, uint32_t len, cons
         free(channels[i].text);
         channels[i].text = NULL;
         offset += (uint32_t)decode(datatype, values + offset, bytes - offset, &channels[i].value, &channels[i].text);
-        print_value(datatype, &channels[i]);
+        char *text = format_value(datatype, &channels[i]);
+        say("value %u %u %s", port, channels[i].address, text);
+        free(text);
     }
     pthread_mutex_unlock(&lock);
     return 0;
@@ -477,6 +482,9 @@ int saveNode(void)
             fprintf(f, " min=\"%d\" max=\"%d\"", c->min, c->max);
             if (c->hasDatatype)
                 fprintf(f, " datatype=\"%u\"", c->datatype);
+            char *value = format_value(datatype_of(c), c);
+            xml_attribute(f, "value", value);
+            free(value);
             fputs(" />\n", f);
         }
         fputs("  </port>\n", f);
