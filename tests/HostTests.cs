@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 using WelviRex;
 using Xunit;
 
@@ -68,5 +70,26 @@ public class HostTests
         Assert.Throws<ArgumentException>(() => root.Remove(new Channel("Stray")));
         child.Remove(grandchild);
         Assert.Equal(0, grandchild.GetPortLevel());
+    }
+
+    [Fact]
+    public void MultiValueWriteIsSpreadOverThePortsChannelsFromTheOneWritten()
+    {
+        var port = new Port("Port", 0x7002, ZalneriaDatatype.Int16Signed);
+        var values = new BlockingCollection<string>();
+        foreach (var name in new[] { "A", "B", "C" })
+        {
+            var channel = new Channel(name, (uint)name[0]);
+            channel.ValueSet += (s, e) => values.Add(name + "=" + e.Value + (e.ChangedExternally ? "" : "!"));
+            port.Add(channel);
+        }
+        IntPtr buffer = Marshal.AllocHGlobal(4);
+        Marshal.Copy(new byte[] { 0, 7, 0xFF, 0xFF }, 0, buffer, 4);
+        port.OnChannelValueChanged('B', 4, buffer);
+        Marshal.FreeHGlobal(buffer);
+        Assert.True(values.TryTake(out var first, 5000));
+        Assert.True(values.TryTake(out var second, 5000));
+        Assert.Equal(new[] { "B=7", "C=-1" }, new[] { first, second });
+        Assert.False(values.TryTake(out _, 200));
     }
 }

@@ -157,7 +157,7 @@ static int decode(uint16_t datatype, const uint8_t *buf, uint32_t len, int32_t *
 static char *format_value(uint16_t datatype, channel_t *c)
 {
     char number[32];
-    if (c->text)
+    if (c->text || bits_of(datatype) == 0)
         return copy(c->text);
     if (datatype >> 7 & 1) {
         float f;

@@ -199,7 +199,7 @@ namespace WelviRex
                 else if (valueCounter > 0)
                 {
                     //All the following values are sent from C++ and should be applied to the following channels.
-                    OnChannelValueChangedZalneria(values[valueCounter]);
+                    ch.OnChannelValueChangedZalneria(values[valueCounter]);
                     valueCounter++;
                 }
             }
