@@ -2126,7 +2126,7 @@ namespace Custom
             mPortPixera.Add(mChannelGetClipEndTimeInSecondsWithIndexIn);
 
             mChannelGetClipEndTimeInSecondsWithIndexOut =
-                Zalneria.CreateChannel("Get Clip Time In Seconds With Index Out", 380);
+                Zalneria.CreateChannel("Get Clip End Time In Seconds With Index Out", 380);
             mChannelGetClipEndTimeInSecondsWithIndexOut.Min = 0;
             mChannelGetClipEndTimeInSecondsWithIndexOut.Max = int.MaxValue;
             mPortPixera.Add(mChannelGetClipEndTimeInSecondsWithIndexOut);
@@ -2373,8 +2373,6 @@ namespace Custom
             modifiedZalneria = await tl.RefreshCues() || modifiedZalneria;
             modifiedZalneria = await tl.RefreshLayers() || modifiedZalneria;
 
-            await tl.RefreshPlayPauseStop();
-
             lock (mPortTimelines)
             {
                 if (!tl.Port.IsAttachedToZalneria)
@@ -2383,6 +2381,8 @@ namespace Custom
                     modifiedZalneria = true;
                 }
             }
+
+            await tl.RefreshPlayPauseStop();
 
             return modifiedZalneria;
         }
@@ -2915,7 +2915,7 @@ namespace Custom
                     await mPixera.Request<object>("Pixera.Compound.setTransportModeOnLayer",
                         new
                         {
-                            timeline = values[0],
+                            layer = values[0],
                             transportMode = transportMode,
                             loop = loop
                         });
@@ -3399,7 +3399,7 @@ namespace Custom
                 double? paramValue = (double?) await mPixera.RequestOr<double?>("Pixera.Compound.getParamValue",
                     new
                     {
-                        filename = value,
+                        param = value,
                     }, null);
                 if (paramValue != null)
                 {
