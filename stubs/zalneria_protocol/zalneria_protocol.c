@@ -182,7 +182,8 @@ static int write_values(uint16_t port, uint32_t channelStart, uint32_t len, cons
     uint16_t datatype = datatype_of(c);
     uint32_t bytes = bits_of(datatype) == 0 ? len : len * (uint32_t)(bits_of(datatype) / 8);
     uint32_t offset = 0;
-    for (int i = (int)(c - channels); i < channelCount && offset < bytes; i++) {
+    int first = (int)(c - channels);
+    for (int i = first; i < channelCount && (offset < bytes || i == first); i++) {
         if (channels[i].port != port)
             continue;
         free(channels[i].text);
@@ -355,7 +356,7 @@ int add_port_extended_parent(const char *name, const char *type, const char *des
         port_t p = {address, parent, extendedParent, datatype, copy(name), copy(type), copy(description),
                     rw, writeInitialVal, forwardNetwrite, isEvent};
         ports[portCount++] = p;
-        say("add_port %u %u \"%s\"", address, parent, p.name);
+        say("add_port %u %u %u \"%s\"", address, parent, extendedParent, p.name);
         result = 0;
     }
     pthread_mutex_unlock(&lock);
