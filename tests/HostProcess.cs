@@ -7,38 +7,41 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
-/// <summary>
-/// The host, started as its users start it: mono avahi-zalneria.exe in a folder that holds CustomScript.cs,
-/// its protocol stand-in listening on a port of its own.
-/// </summary>
-public sealed class HostProcess : IDisposable
+/// <summary>A program run under mono in a folder of its own, its output collected line by line.</summary>
+public class RunningProcess : IDisposable
 {
-    public static readonly string BinFolder = Path.GetDirectoryName(typeof(HostProcess).Assembly.Location);
+    public static readonly string BinFolder = Path.GetDirectoryName(typeof(RunningProcess).Assembly.Location);
 
     readonly Process process;
     readonly List<string> lines = new List<string>();
 
     public string Folder { get; }
-    public int StandInPort { get; } = FreePort();
 
-    public HostProcess(string script, params string[] args)
+    public RunningProcess(string exe, string folder, IDictionary<string, string> environment, params string[] args)
     {
-        Folder = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Folder);
-        File.WriteAllText(Path.Combine(Folder, "CustomScript.cs"), script);
-        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(BinFolder, "avahi-zalneria.exe") + "\" " + string.Join(" ", args))
+        Folder = folder;
+        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(BinFolder, exe) + "\" " + string.Join(" ", args))
         {
-            WorkingDirectory = Folder,
+            WorkingDirectory = folder,
             UseShellExecute = false,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        start.EnvironmentVariables["ZALNERIA_STANDIN_PORT"] = StandInPort.ToString();
+        foreach (var variable in environment)
+            start.EnvironmentVariables[variable.Key] = variable.Value;
         process = Process.Start(start);
-        process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) { lines.Add(e.Data); Monitor.PulseAll(lines); } };
-        process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (lines) { lines.Add(e.Data); Monitor.PulseAll(lines); } };
+        DataReceivedEventHandler collect = (s, e) => { if (e.Data != null) lock (lines) { lines.Add(e.Data); Monitor.PulseAll(lines); } };
+        process.OutputDataReceived += collect;
+        process.ErrorDataReceived += collect;
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
+    }
+
+    public static string NewFolder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
     }
 
     public static int FreePort()
@@ -55,34 +58,22 @@ public sealed class HostProcess : IDisposable
         get { lock (lines) return lines.ToArray(); }
     }
 
-    /// <summary>Waits for a line of output that holds the text, seen after the given number of lines.</summary>
-    public string WaitFor(string text, int after = 0, int seconds = 30)
+    /// <summary>Waits for a line of output that holds the text, after the given number of lines; returns its index.</summary>
+    public int WaitFor(string text, int after = 0, int seconds = 30)
     {
         var until = DateTime.Now.AddSeconds(seconds);
         lock (lines)
         {
             while (true)
             {
-                var line = lines.Skip(after).FirstOrDefault(l => l.Contains(text));
-                if (line != null)
-                    return line;
+                int index = lines.FindIndex(after, l => l.Contains(text));
+                if (index >= 0)
+                    return index;
                 var left = until - DateTime.Now;
                 if (left <= TimeSpan.Zero)
                     throw new TimeoutException("No line with '" + text + "' in:\n" + string.Join("\n", lines.Skip(after)));
                 Monitor.Wait(lines, left);
             }
-        }
-    }
-
-    /// <summary>Writes a channel as another node would, through the protocol stand-in; returns its answer.</summary>
-    public string Write(int port, uint channel, string value)
-    {
-        using (var client = new TcpClient("127.0.0.1", StandInPort))
-        using (var reader = new StreamReader(client.GetStream()))
-        {
-            var line = System.Text.Encoding.UTF8.GetBytes($"write {port} {channel} {value}\n");
-            client.GetStream().Write(line, 0, line.Length);
-            return reader.ReadLine();
         }
     }
 
@@ -96,5 +87,43 @@ public sealed class HostProcess : IDisposable
         if (!process.HasExited)
             process.Kill();
         process.WaitForExit();
+    }
+}
+
+/// <summary>
+/// The host, started as its users start it: mono avahi-zalneria.exe in a folder that holds CustomScript.cs,
+/// its protocol stand-in listening on a port of its own.
+/// </summary>
+public sealed class HostProcess : RunningProcess
+{
+    public HostProcess(string script, params string[] args) : this(Folder(script), FreePort(), args)
+    {
+    }
+
+    HostProcess(string folder, int standInPort, string[] args)
+        : base("avahi-zalneria.exe", folder, new Dictionary<string, string> { ["ZALNERIA_STANDIN_PORT"] = standInPort.ToString() }, args)
+    {
+        StandInPort = standInPort;
+    }
+
+    static string Folder(string script)
+    {
+        var folder = NewFolder();
+        File.WriteAllText(Path.Combine(folder, "CustomScript.cs"), script);
+        return folder;
+    }
+
+    public int StandInPort { get; }
+
+    /// <summary>Writes a channel as another node would, through the protocol stand-in; returns its answer.</summary>
+    public string Write(int port, uint channel, string value)
+    {
+        using (var client = new TcpClient("127.0.0.1", StandInPort))
+        using (var reader = new StreamReader(client.GetStream()))
+        {
+            var line = System.Text.Encoding.UTF8.GetBytes($"write {port} {channel} {value}\n");
+            client.GetStream().Write(line, 0, line.Length);
+            return reader.ReadLine();
+        }
     }
 }

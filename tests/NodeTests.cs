@@ -22,7 +22,7 @@ public class NodeTests : IClassFixture<NodeTests.Node>
     public class Node : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "node-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-        public readonly int Port = HostProcess.FreePort();
+        public readonly int Port = RunningProcess.FreePort();
         public readonly BlockingCollection<Tuple<ushort, uint, byte[]>> Writes = new BlockingCollection<Tuple<ushort, uint, byte[]>>();
         readonly t_writePortApp callback;
 
@@ -156,8 +156,15 @@ public class NodeTests : IClassFixture<NodeTests.Node>
     {
         for (int i = 0; i < 100; i++, Thread.Sleep(100))
         {
-            if (File.Exists(file) && File.ReadAllText(file).Contains(text))
-                return File.ReadAllText(file);
+            if (!File.Exists(file))
+                continue;
+            // Shared for writing: under Mono, the logger cannot append while the file is open without it.
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                string content = reader.ReadToEnd();
+                if (content.Contains(text))
+                    return content;
+            }
         }
         throw new TimeoutException(text + " not in " + file);
     }
@@ -195,7 +202,7 @@ public class NodeTests : IClassFixture<NodeTests.Node>
                     logger.LogUser("line " + i, "ROTATE");
                 WaitForLog(csv + ".csv", "line 3");
                 Assert.Contains("line 1", File.ReadAllText(csv + "1.csv"));
-                Assert.DoesNotContain("line 1", File.ReadAllText(csv + ".csv"));
+                Assert.DoesNotContain("line 1", WaitForLog(csv + ".csv", "line 3"));
             }
             finally
             {

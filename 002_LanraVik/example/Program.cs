@@ -53,7 +53,9 @@ namespace LanraVikExample
             for (int i = 0; i < 50 && !File.Exists(csv); i++)
                 Thread.Sleep(100);
             Console.WriteLine($"Log file {csv}:");
-            Console.Write(File.ReadAllText(csv));
+            // Shared for writing: under Mono, the logger cannot append while the file is open without it.
+            using (var reader = new StreamReader(new FileStream(csv, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Console.Write(reader.ReadToEnd());
             logger.pushMessage(new LoggingConnector.AppMessage { Type = AppMessageType.eLogEnabled, Message = "false" });
 
             var names = new[] { "Cue 10", "cue 9", "Cue 1" };
