@@ -96,7 +96,7 @@ public class RunningProcess : IDisposable
 /// </summary>
 public sealed class HostProcess : RunningProcess
 {
-    public HostProcess(string script, params string[] args) : this(Folder(script), FreePort(), args)
+    public HostProcess(string script, params string[] args) : this(WithScript(script), FreePort(), args)
     {
     }
 
@@ -106,7 +106,7 @@ public sealed class HostProcess : RunningProcess
         StandInPort = standInPort;
     }
 
-    static string Folder(string script)
+    static string WithScript(string script)
     {
         var folder = NewFolder();
         File.WriteAllText(Path.Combine(folder, "CustomScript.cs"), script);
