@@ -20,6 +20,7 @@ public class LibraryTests
     [InlineData("a", null, 1)]
     [InlineData("", "", 0)]
     [InlineData("", "a", -1)]
+    [InlineData("a", "", 1)]
     [InlineData("a", "_", 1)]
     [InlineData("_", "a", -1)]
     [InlineData("_a", "_B", -1)]
@@ -28,6 +29,7 @@ public class LibraryTests
     [InlineData("a1", "ab", -1)]
     [InlineData("a01", "a1", -1)]
     [InlineData("ab", "abc", -1)]
+    [InlineData("abc", "ab", 1)]
     [InlineData("Abc", "aBC", 0)]
     public void StringLogicalComparerOrdersByItsRules(string s1, string s2, int expected)
     {

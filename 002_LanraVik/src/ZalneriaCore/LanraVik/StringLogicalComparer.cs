@@ -18,7 +18,7 @@ namespace LanraVik
             else if (s1.Equals(String.Empty))
                 return -1;
             else if (s2.Equals(String.Empty))
-                return -1;
+                return 1;
 
             bool isDigit1 = Char.IsLetterOrDigit(s1, 0);
             bool isDigit2 = Char.IsLetterOrDigit(s2, 0);
@@ -95,7 +95,7 @@ namespace LanraVik
                 }
                 else if (i2 >= s2.Length)
                 {
-                    return -1;
+                    return 1;
                 }
             }
 
