@@ -65,6 +65,7 @@ public class LibraryTests
         Assert.False(range == null);
         Assert.True((AddressRange)null == null);
         Assert.False(range.Equals("3"));
+        Assert.Contains(new AddressRange((ushort)3, 0u, 0u), new System.Collections.Generic.HashSet<AddressRange> { range });
         Assert.Equal(10u, new AddressRange(1, 5, 14).NrOfChannels);
     }
 
@@ -82,7 +83,7 @@ public class LibraryTests
         empty.Status = ZalneriaWebserverResponse.Status_NotFound;
         Assert.True(empty.IsEmpty404);
         Assert.Equal(404, empty.StatusCode);
-        Assert.False(ZalneriaWebserverResponse.Empty404.IsEmpty404);
+        Assert.True(ZalneriaWebserverResponse.Empty404.IsEmpty404);
     }
 
     [Theory]

@@ -179,6 +179,18 @@ public class NodeTests : IClassFixture<NodeTests.Node>
             Logging.GetInstance(0x01020304).LogUser("hello");
             Assert.Equal(new byte[] { 1, 2, 3, 4 }.Concat(Encoding.ASCII.GetBytes("uhello")), receiver.Receive(ref from));
 
+            // A fresh domain has no node yet.
+            var fresh = AppDomain.CreateDomain("Before the node", null, AppDomain.CurrentDomain.SetupInformation);
+            fresh.DoCallBack(() =>
+            {
+                var early = LoggingConnector.GetInstance(7, "127.0.0.1", 0x0102, null);
+                early.pushMessage(new LoggingConnector.AppMessage { Type = AppMessageType.eLogIPs, Message = "127.0.0.1" });
+                early.EnableLogging = true;
+                early.LogUser("early", "GROUP");
+            });
+            AppDomain.Unload(fresh);
+            Assert.Equal(new byte[] { 2, 1, 0, 0 }.Concat(Encoding.ASCII.GetBytes("u*1 v ? GROUP early")), receiver.Receive(ref from));
+
             var logger = LoggingConnector.GetInstance(0, "", 0, null);
             logger.UID = 0x0A0B;
             logger.pushMessage(new LoggingConnector.AppMessage { Type = AppMessageType.eLogIPs, Message = "127.0.0.1 nowhere" });

@@ -59,7 +59,7 @@ namespace LanraVik
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Port ^ StartChannel.GetHashCode() ^ (StopChannel.GetHashCode() << 16);
         }
         public override bool Equals(object obj)
         {

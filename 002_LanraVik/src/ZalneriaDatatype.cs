@@ -78,7 +78,7 @@ namespace LanraVik
         /// <param name="datatype"></param>
         public ZalneriaDatatype(byte datatype)
         {
-            mNrOfBits = (datatype >> 1) & (0x3F);
+            mNrOfBits = (datatype >> 1) & (0x38);
             mIsSigned = (datatype & (0x01)) != 0 ? true : false;
             mIsFloat = (datatype >> 7 & (0x01)) != 0 ? true : false;
 

@@ -14,7 +14,7 @@ namespace LanraVik
         public const string Status_Forbidden = "HTTP/1.1 403 Forbidden";
         public const string Status_InternalServerError = "HTTP/1.1 500 Internal Server Error";
         
-        public static readonly ZalneriaWebserverResponse Empty404 = new ZalneriaWebserverResponse { Status = ZalneriaWebserverResponse.Status_NotFound };
+        public static readonly ZalneriaWebserverResponse Empty404 = new ZalneriaWebserverResponse { Status = ZalneriaWebserverResponse.Status_NotFound, Content = null, Header = null };
 
         private string content = "";
         private Dictionary<string, string> header = new Dictionary<string, string>();

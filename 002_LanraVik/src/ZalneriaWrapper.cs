@@ -25,7 +25,7 @@ namespace LanraVik
 			if (!Directory.Exists(folderPath))
 				Directory.CreateDirectory(folderPath);
 			int res = ZalneriaDll.zalneria_init(Path.Combine(folderPath, "node.xml"), Path.Combine(folderPath, "connections.xml"));
-			initialized = true;
+			initialized = res != -1;
 			return res;
 		}
         /// <summary>
@@ -40,7 +40,7 @@ namespace LanraVik
             if (!Directory.Exists(folderPath))
 				Directory.CreateDirectory(folderPath);
 			int res = ZalneriaDll.zalneria_init_uid(Path.Combine(folderPath, "node.xml"), Path.Combine(folderPath, "connections.xml"));
-			initialized = true;
+			initialized = res != -1;
 			return res;
 		}
         /// <summary>
@@ -55,7 +55,7 @@ namespace LanraVik
             if (!Directory.Exists(folderPath))
 				Directory.CreateDirectory(folderPath);
 			int res = ZalneriaDll.zalneria_init_uid_name(Path.Combine(folderPath, "node.xml"), Path.Combine(folderPath, "connections.xml"));
-			initialized = true;
+			initialized = res != -1;
 			return res;
 		}
         /// <summary>
@@ -70,7 +70,7 @@ namespace LanraVik
 			if (!Directory.Exists(folderPath))
 				Directory.CreateDirectory(folderPath);
 			int res = ZalneriaDll.zalneria_init_name(Path.Combine(folderPath, "node.xml"), Path.Combine(folderPath, "connections.xml"));
-			initialized = true;
+			initialized = res != -1;
 			return res;
 		}
         /// <summary>

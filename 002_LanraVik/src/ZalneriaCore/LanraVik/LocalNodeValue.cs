@@ -47,14 +47,8 @@ namespace LanraVik
                     newValue[1] = (Byte)(Convert.ToInt32(value) & 0xff);
                     break;
                 case 32:
-                    try
-                    {
-                        newValue = BitConverter.GetBytes(Convert.ToInt32(value));
-                        Array.Reverse(newValue);
-                    }
-                    catch
-                    {
-                    }
+                    newValue = BitConverter.GetBytes(Convert.ToInt32(value));
+                    Array.Reverse(newValue);
                     break;
             }
 
@@ -70,21 +64,15 @@ namespace LanraVik
         {
             set
             {
-                try
-                {
-                    ZalneriaDatatype datatype = this.Datatype;
-                    if (datatype == null)
-                        datatype = Port.DataType;
+                ZalneriaDatatype datatype = this.Datatype;
+                if (datatype == null)
+                    datatype = Port.DataType;
 
-                    byte[] buf = ConvertValueToSendDataByteArray(datatype, value);
-                    if (datatype.Datatype != 0)
-                        ZalneriaWrapper.WriteValuesChanged((ushort)this.Port.AddressRange.Port, this.Address, 1, buf);
-                    else
-                        ZalneriaWrapper.WriteValuesChanged((ushort)this.Port.AddressRange.Port, this.Address, (uint)buf.Length, buf);
-                }
-                catch (Exception)
-                {
-                }
+                byte[] buf = ConvertValueToSendDataByteArray(datatype, value);
+                if (datatype.Datatype != 0)
+                    ZalneriaWrapper.WriteValuesChanged((ushort)this.Port.AddressRange.Port, this.Address, 1, buf);
+                else
+                    ZalneriaWrapper.WriteValuesChanged((ushort)this.Port.AddressRange.Port, this.Address, (uint)buf.Length, buf);
             }
         }
         public void LogWrite()

@@ -77,9 +77,9 @@ namespace LanraVik
             if (file == null)
                 return sp;
 
-            for (int i = file.Length - 1; i > 0; i--)
+            for (int i = file.Length - 1; i >= 0; i--)
             {
-                if (file[i] == '\\') break;
+                if (file[i] == '\\' || file[i] == '/') break;
 
                 sp = sp + file[i];
             }

@@ -59,6 +59,11 @@ namespace LanraVik
 
         private LoggingConnector(ushort port, string ip, uint uid, string filename)
         {
+            mPort = port;
+            IP = ip;
+            UID = uid;
+            mFilename = filename;
+
             // Funktion UDP Initialisieren
 
             udpInit();
@@ -280,8 +285,6 @@ namespace LanraVik
                 else
                     return 0;
             }
-            else
-                return 0;
 
             int riga = 0;
             try
@@ -289,11 +292,12 @@ namespace LanraVik
                 if (!System.IO.File.Exists(mFilename + ".csv"))
                     return 0;
 
-                System.IO.StreamReader standardInput = new System.IO.StreamReader(mFilename + ".csv");
-                string lineaFile;
-                while ((lineaFile = standardInput.ReadLine()) != null)
-                { riga++; }
-                standardInput.Close();
+                using (System.IO.StreamReader standardInput = new System.IO.StreamReader(mFilename + ".csv"))
+                {
+                    string lineaFile;
+                    while ((lineaFile = standardInput.ReadLine()) != null)
+                    { riga++; }
+                }
             }
             catch
             {
@@ -370,7 +374,8 @@ namespace LanraVik
                     sb.Append("i");
 
                 sb.Append("*1 v ");
-                sb.Append(LocalNode.GetInstance().getLoggingTypeChar());
+                LocalNode localNode = LocalNode.GetInstance();
+                sb.Append(localNode != null ? localNode.getLoggingTypeChar() : '?');
                 sb.Append(" ");
                 sb.Append(group);
                 sb.Append(" ");
@@ -495,10 +500,11 @@ namespace LanraVik
                     text = (logMessage.Time.ToString()) + ";" + origin + ";" + level + ";" + group + ";" + textOut2 + "\n";
                     try
                     {
-                        FileStream fs = new FileStream(mFilename + ".csv", FileMode.Append);
-                        byte[] tt = System.Text.Encoding.ASCII.GetBytes(text);
-                        fs.Write(tt, 0, tt.Length);
-                        fs.Close();
+                        using (FileStream fs = new FileStream(mFilename + ".csv", FileMode.Append))
+                        {
+                            byte[] tt = System.Text.Encoding.ASCII.GetBytes(text);
+                            fs.Write(tt, 0, tt.Length);
+                        }
                     }
                     catch
                     {
@@ -522,9 +528,9 @@ namespace LanraVik
             if (file == null)
                 return sp;
 
-            for (int i = file.Length - 1; i > 0; i--)
+            for (int i = file.Length - 1; i >= 0; i--)
             {
-                if (file[i] == '\\') break;
+                if (file[i] == '\\' || file[i] == '/') break;
 
                 sp = sp + file[i];
             }

@@ -15,7 +15,7 @@ namespace LanraVik
         // Only use on string type input.
         public int Compare(Object x, Object y)
         {
-            if(x is string && y is string)
+            if((x is string || x == null) && (y is string || y == null))
             {
                 return StringLogicalComparer.Compare((string)x, (string)y);
             }
