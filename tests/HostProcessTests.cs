@@ -11,10 +11,14 @@ public class HostProcessTests
                 public string ZalneriaName => ""Echo"";
                 public string ZalneriaDescription => ""Doubles what it gets"";
                 public void Main(string[] args) {
+                    Logger.Log(LogLevel.Error, ""Echo"", ""Echo started"");
                     var port = Zalneria.CreatePort(""Echo"", 40, ZalneriaDatatype.Int32Signed);
                     var input = Zalneria.CreateChannel(""In"", 1);
                     var output = Zalneria.CreateChannel(""Out"", 2);
-                    input.ValueSet += (s, e) => output.Value = (int)e.Value * 2;
+                    input.ValueSet += (s, e) => {
+                        Logger.Log(LogLevel.Error, ""Echo"", ""Echo got "" + e.Value);
+                        output.Value = (int)e.Value * 2;
+                    };
                     port.Add(input);
                     port.Add(output);
                     Zalneria.Add(port);

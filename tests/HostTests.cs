@@ -38,6 +38,8 @@ public class HostTests
         var channel = new Channel("Channel", 1);
         port.Add(channel);
         channel.Value = 5;
+        Assert.Throws<OverflowException>(() => channel.Value = 1L << 40);
+        Assert.Equal(5, channel.Value);
         Assert.Throws<ArgumentException>(() => channel.Value = "text");
         Assert.Throws<ArgumentException>(() => channel.Value = 1.5f);
         Assert.Throws<ArgumentException>(() => channel.Datatype = ZalneriaDatatype.Float);

@@ -282,8 +282,13 @@ public class NodeTests : IClassFixture<NodeTests.Node>
 
         ZalneriaImpl.Instance.Remove(root);
         Assert.False(sub.IsAttachedToZalneria);
+        ZalneriaImpl.Instance.Add(root);
+        Assert.True(sub.IsAttachedToZalneria);
+        ZalneriaImpl.Instance.Remove(root);
         Assert.Null(ZalneriaImpl.Instance.FindPort(0x7200));
         Assert.DoesNotContain(node.Saved().Elements("port"), p => (string)p.Attribute("address") == "29184");
         Assert.Throws<InvalidOperationException>(() => ZalneriaImpl.Instance.Remove(root));
+        root.Dispose();
+        Assert.True(root.IsDisposed);
     }
 }

@@ -95,13 +95,13 @@ namespace WelviRex
                 throw new InvalidOperationException("Port " + Name + " already detached from Zalneria!");
             }
 
+            // The subports stay children of this port, to be attached again with it.
             if (!excludeSubports)
-                while (Ports.Any())
+                foreach (var port in Ports)
                 {
-                    var port = Ports.FirstOrDefault();
-                    if (port != null)
+                    if (port.IsAttachedToZalneria)
                     {
-                        Remove(port);
+                        port.RemoveFromZalneria();
                     }
                 }
 
@@ -454,7 +454,8 @@ namespace WelviRex
         #region IZalneriaElement
         public void Dispose()
         {
-            RemoveFromZalneria();
+            if (mAttachedToZalneria)
+                RemoveFromZalneria();
             IsDisposed = true;
         }
 

@@ -102,7 +102,8 @@ namespace WelviRex
         public void Dispose()
         {
             IsDisposed = true;
-            RemoveFromZalneria();
+            if (IsAttachedToZalneria)
+                RemoveFromZalneria();
         }
 
         public bool IsDisposed
@@ -219,8 +220,12 @@ namespace WelviRex
 
         protected void OnChannelValueChanged(object value)
         {
-            var oldVal = mValue;
-            mValue = value;
+            object oldVal;
+            lock (this)
+            {
+                oldVal = mValue;
+                mValue = value;
+            }
             NotifyValueSet(new ValueSetEventArgs() { OldValue = oldVal, Value = value, ChangedExternally = true });
         }
 
@@ -346,28 +351,26 @@ namespace WelviRex
                         throw new ArgumentException("Invalid type. Did not expect float");
                     }
                 }
-                var oldVal = mValue;
-                mValue = value;
-                SendValue(value);
+                object oldVal;
+                lock (this)
+                {
+                    oldVal = mValue;
+                    // Only a value that was sent is stored and told.
+                    SendValue(value);
+                    mValue = value;
+                }
                 NotifyValueSet(new ValueSetEventArgs() { OldValue = oldVal, Value = value, ChangedExternally = false });
             }
         }
 
         protected void SendValue(object value)
         {
-            try
-            {
-                var type = new LanraVik.ZalneriaDatatype((ZalneriaDatatypeKind)GetDatatype(), false, false);
-                var buffer = LocalNodeValue.ConvertValueToSendDataByteArray(type, value);
-                uint valueCount = 1;
-                if (type.Datatype == 0)
-                    valueCount = (uint)buffer.Length;
-                ZalneriaDll.writeValuesChanged(mParent.Address, this.Address, valueCount, buffer);
-            }
-            catch (Exception)
-            {
-
-            }
+            var type = new LanraVik.ZalneriaDatatype((ZalneriaDatatypeKind)GetDatatype(), false, false);
+            var buffer = LocalNodeValue.ConvertValueToSendDataByteArray(type, value);
+            uint valueCount = 1;
+            if (type.Datatype == 0)
+                valueCount = (uint)buffer.Length;
+            ZalneriaDll.writeValuesChanged(mParent.Address, this.Address, valueCount, buffer);
         }
     }
 }

@@ -130,28 +130,34 @@ namespace WelviRex
             using (var mutex = new Mutex(false, "Global\\" + logfile.Replace('\\', '/')))
             {
                 mutex.WaitOne(-1);
-
-                // Check if too big, only keep one old log file.
-                if (File.Exists(logfile) && new FileInfo(logfile).Length > (1024 * 1024))
+                try
                 {
-                    // Delete old log file (if exists) and move this one:
-                    string oldLogfile = Path.Combine(logdir, "log.txt.old");
-                    if (File.Exists(oldLogfile))
-                        File.Delete(oldLogfile);
-                    File.Move(logfile, oldLogfile);
+                    // Check if too big, only keep one old log file.
+                    if (File.Exists(logfile) && new FileInfo(logfile).Length > (1024 * 1024))
+                    {
+                        // Delete old log file (if exists) and move this one:
+                        string oldLogfile = Path.Combine(logdir, "log.txt.old");
+                        if (File.Exists(oldLogfile))
+                            File.Delete(oldLogfile);
+                        File.Move(logfile, oldLogfile);
+                    }
+
+                    // Create message:
+                    string msg = DateTime.Now.ToString("u") + "\t" + lvl.ToString() + "\t" + tag;
+                    msg += "\r\n\t" + message.Replace("\n", "\n\t");
+
+                    if (!File.Exists(logfile))
+                    {
+                        File.Create(logfile).Close();
+                    }
+
+                    // Write message line:
+                    File.AppendAllText(logfile, msg + "\r\n\r\n");
                 }
-
-                // Create message:
-                string msg = DateTime.Now.ToString("u") + "\t" + lvl.ToString() + "\t" + tag;
-                msg += "\r\n\t" + message.Replace("\n", "\n\t");
-
-                if (!File.Exists(logfile))
+                finally
                 {
-                    File.Create(logfile).Close();
+                    mutex.ReleaseMutex();
                 }
-
-                // Write message line:
-                File.AppendAllText(logfile, msg + "\r\n\r\n");
             }
         }
     }
