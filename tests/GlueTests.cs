@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -14,20 +17,28 @@ public class GlueTests : IClassFixture<GlueTests.Glue>
 {
     public class Glue : IDisposable
     {
-        public readonly RunningProcess Pixera;
+        public RunningProcess Pixera;
         public readonly HostProcess Host;
         public readonly string Model;
+        readonly int port = RunningProcess.FreePort();
 
         public Glue()
         {
-            var folder = RunningProcess.NewFolder();
-            Model = Path.Combine(folder, "model.json");
+            Model = Path.Combine(RunningProcess.NewFolder(), "model.json");
             File.Copy(Path.Combine(RunningProcess.BinFolder, "glue-model.json"), Model);
-            int port = RunningProcess.FreePort();
-            Pixera = new RunningProcess("PixeraStandIn.exe", folder, new Dictionary<string, string>(), port.ToString(), "model.json");
-            Pixera.WaitFor("listening");
-            Host = new HostProcess(File.ReadAllText(Path.Combine(RunningProcess.BinFolder, "CustomScript.cs")), port.ToString(), "v");
+            StartPixera();
+            Host = new HostProcess(Script, port.ToString(), "v");
             Pixera.WaitFor("setMonitoringEventMode", 0, 60);
+        }
+
+        public static string Script => File.ReadAllText(Path.Combine(RunningProcess.BinFolder, "CustomScript.cs"));
+
+        /// <summary>Starts the Pixera stand-in on the script's port, in place of any earlier one.</summary>
+        public void StartPixera()
+        {
+            Pixera?.Dispose();
+            Pixera = new RunningProcess("PixeraStandIn.exe", Path.GetDirectoryName(Model), new Dictionary<string, string>(), port.ToString(), "model.json");
+            Pixera.WaitFor("listening");
         }
 
         public void Dispose()
@@ -185,7 +196,7 @@ public class GlueTests : IClassFixture<GlueTests.Glue>
 
     [Theory]
     [InlineData(70, "Media,/tmp/new.mp4", "addResourceToFolder {\"folder\":\"Media\",\"resource\":\"/tmp/new.mp4\"}")]
-    [InlineData(80, "Media/loop.mov,Backup.Video", "assignResourceToLayer {\"timeline\":\"Media/loop.mov\",\"layer\":\"Backup.Video\"}")]
+    [InlineData(80, "Media/loop.mov,Backup.Video", "assignResourceToLayer {\"resource\":\"Media/loop.mov\",\"layer\":\"Backup.Video\"}")]
     [InlineData(90, "Backup.Video,2,true", "setTransportModeOnLayer {\"layer\":\"Backup.Video\",\"transportMode\":2,\"loop\":true}")]
     [InlineData(100, "Backup,1", "setTransportModeOnTimeline {\"timeline\":\"Backup\",\"transportMode\":1}")]
     [InlineData(130, "Backup,0.5", "setOpacityOnTimeline {\"timeline\":\"Backup\",\"opacity01\":0.5}")]
@@ -264,11 +275,49 @@ public class GlueTests : IClassFixture<GlueTests.Glue>
             Follow(m => Timeline(m, "Show")["name"] = "Show [1]", "add_port 8193 10 0 \"Show [1]\"", "add_port 12545 10 8449 \"Intro\"");
             Assert.DoesNotContain("name=\"Backup\"", File.ReadAllText(Path.Combine(host.Folder, "Zalneria", "node.xml")));
             Follow(m => Timeline(m, "Backup")["name"] = "Backup [2]", "add_port 8194 10 0 \"Backup [2]\"");
+
+            int renamed = host.Output.Length;
+            Follow(m => Timeline(m, "Show [1]")["name"] = "Show [3]", "add_port 8195 10 0 \"Show [3]\"");
+            host.WaitFor("add_port 13057 10 8451 \"Intro\"", renamed);
+            host.WaitFor($"add_port {SHOW_LAYER} 10 8707 \"Video\"", renamed);
         }
         finally
         {
             Follow(m => { m.RemoveAll(); m.Merge(JObject.Parse(original)); }, $"add_port {SHOW} 10 0 \"Show\"", "\"Layer #1\"");
         }
+    }
+
+    [Fact]
+    public void GlueConnectsAgainWhenPixeraRestarts()
+    {
+        using (var other = new Glue())
+        {
+            other.Pixera.Dispose();
+            other.Host.WaitFor("Exception when reading answer");
+            other.StartPixera();
+            Assert.Equal("ok", other.Host.Write(PIXERA, 230, "Query"));
+            other.Host.WaitFor("value 30 240 30");
+        }
+    }
+
+    [Fact]
+    public void RequestsFailWhenPixeraDropsTheConnection()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Task.Run(() =>
+        {
+            // The script's probe, then its connection: each closed after the first bytes.
+            for (int i = 0; i < 2; i++)
+                using (var client = listener.AcceptTcpClient())
+                    client.GetStream().Read(new byte[8], 0, 8);
+        });
+        using (var other = new HostProcess(Glue.Script, ((IPEndPoint)listener.LocalEndpoint).Port.ToString(), "v"))
+        {
+            Assert.True(other.WaitForExit(60));
+            other.WaitFor("IOException: The connection to Pixera was lost.");
+        }
+        listener.Stop();
     }
 
     [Fact]

@@ -317,8 +317,7 @@ namespace PixeraStandIn
                 ((JArray)model["resources"]).Add(new JObject { ["path"] = path, ["duration"] = 0 });
                 return path;
             },
-            // Glue.cs sends the resource under "timeline".
-            ["Pixera.Compound.assignResourceToLayer"] = p => Set(Layer(p["layer"]), "resource", Resource(p["timeline"])["path"], "layerChanged"),
+            ["Pixera.Compound.assignResourceToLayer"] = p => Set(Layer(p["layer"]), "resource", Resource(p["resource"])["path"], "layerChanged"),
             ["Pixera.Compound.getResourceAssignedToLayer"] = p => Layer(p["layer"])["resource"],
             ["Pixera.Compound.setTransportModeOnLayer"] = p =>
             {

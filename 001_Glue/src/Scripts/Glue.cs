@@ -110,9 +110,11 @@ namespace Custom
             private byte[] ReadBytes(NetworkStream stream, int bytes)
             {
                 byte[] result = new byte[bytes];
-                for (int index = 0; stream.CanRead && index < result.Length; index += stream.Read(result, index, result.Length - index))
+                for (int index = 0, read; stream.CanRead && index < result.Length; index += read)
                 {
-                    ;
+                    read = stream.Read(result, index, result.Length - index);
+                    if (read == 0)
+                        throw new System.IO.EndOfStreamException("Pixera closed the connection.");
                 }
 
                 return result;
@@ -149,10 +151,11 @@ namespace Custom
 
             private void ReceiverThreadAction()
             {
+                TcpClient client = mTcpClient;
                 try
                 {
-                    NetworkStream stream = mTcpClient.GetStream();
-                    while (mTcpClient.Connected)
+                    NetworkStream stream = client.GetStream();
+                    while (client.Connected)
                     {
                         byte[] header = ReadBytes(stream, 4);
                         string headerString = Encoding.UTF8.GetString(header);
@@ -207,9 +210,19 @@ namespace Custom
                     Logger.Log(LogLevel.Error, LOG_TAG, $"Exception when reading answer {e}");
                 }
 
-                if (mTcpClient.Connected)
+                if (client.Connected)
                 {
-                    mTcpClient.Close();
+                    client.Close();
+                }
+
+                // Fail the requests that this connection can no longer answer.
+                lock (requests)
+                {
+                    foreach (var pending in requests.Values)
+                    {
+                        Task.Factory.StartNew(() => pending.TrySetException(new System.IO.IOException("The connection to Pixera was lost.")));
+                    }
+                    requests.Clear();
                 }
             }
 
@@ -229,10 +242,12 @@ namespace Custom
             {
                 if (!mTcpClient.Connected)
                 {
-                    lock (mTcpClient)
+                    lock (requests)
                     {
                         if (!mTcpClient.Connected)
                         {
+                            // A closed client cannot connect again.
+                            mTcpClient = new TcpClient();
                             mTcpClient.Connect(mIp, mPort);
 
                             Thread receiverThread = new Thread(ReceiverThreadAction);
@@ -245,16 +260,20 @@ namespace Custom
 
                 Logger.Log(LogLevel.Debug, LOG_TAG, $"Requesting {method}");
 
-                try
+                uint id;
+                lock (requests)
                 {
-                    mId++;
-                }
-                catch (OverflowException)
-                {
-                    mId = 0;
-                }
+                    try
+                    {
+                        mId++;
+                    }
+                    catch (OverflowException)
+                    {
+                        mId = 0;
+                    }
 
-                uint id = mId;
+                    id = mId;
+                }
 
                 Dictionary<string, object> sendData = new Dictionary<string, object>();
                 sendData["jsonrpc"] = "2.0";
@@ -282,7 +301,10 @@ namespace Custom
                 Encoding.UTF8.GetBytes(json, 0, json.Length, buffer, lengthBytes.Length + headerBytes.Length);
                 Array.Copy(headerBytes, 0, buffer, 0, headerBytes.Length);
                 Array.Copy(lengthBytes, 0, buffer, headerBytes.Length, lengthBytes.Length);
-                stream.Write(buffer, 0, buffer.Length);
+                lock (stream)
+                {
+                    stream.Write(buffer, 0, buffer.Length);
+                }
                 await stream.FlushAsync();
 
                 JObject result = await tcs.Task;
@@ -663,7 +685,7 @@ namespace Custom
                                 modified = true;
                             }
 
-                            if (!cue.CueName.Any())
+                            if (string.IsNullOrEmpty(cue.CueName))
                             {
                                 int cueIndex = await mPixera.Request<int>("Pixera.Timelines.Cue.getIndex", new
                                 {
@@ -760,9 +782,11 @@ namespace Custom
                                 handle = layerHandle,
                             });
 
-                        if(name != layer.Name)
+                        // An unnamed layer is labelled by its index, so compare the labels.
+                        string oldName = layer.Name;
+                        layer.Name = name;
+                        if(layer.Name != oldName)
                         {
-                          layer.Name = name;
                           modified = true;
                         }
                         index++;
@@ -2357,6 +2381,10 @@ namespace Custom
                        mPortTimelines.Remove(tl.Port);
 
                     UnmapTimeline(tl.Handle);
+                    foreach (ulong cueHandle in GetMappedCueKeys(x => x.Value.Timeline == tl))
+                        UnmapCue(cueHandle);
+                    foreach (ulong layerHandle in GetMappedLayerKeys(x => x.Value.Timeline == tl))
+                        UnmapLayer(layerHandle);
                     tl = MapTimeline(timelineHandle, remoteTimelineName, mPixera);
                     if (tl.Port.Address == INVALID_PORT_ADDRESS)
                     {
@@ -2781,7 +2809,8 @@ namespace Custom
         {
             if (Convert.ToInt32(args.Value) > 0)
             {
-                await RefreshAll();
+                // On the scheduler, as the monitoring events, which change the same mappings.
+                await Task.Factory.StartNew<Task>(RefreshAll, gCtsTaskScheduler.Token, TaskCreationOptions.None, gTaskScheduler).Unwrap();
                 mChannelRefresh.Value = 0;
             }
         }
@@ -2883,7 +2912,7 @@ namespace Custom
                     await mPixera.Request<object>("Pixera.Compound.assignResourceToLayer",
                         new
                         {
-                            timeline = values[0],
+                            resource = values[0],
                             layer = values[1],
                         });
 
