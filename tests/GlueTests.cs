@@ -292,11 +292,14 @@ public class GlueTests : IClassFixture<GlueTests.Glue>
     {
         using (var other = new Glue())
         {
-            other.Pixera.Dispose();
-            other.Host.WaitFor("Exception when reading answer");
-            other.StartPixera();
+            // An answer after the script's start: no request is left open when Pixera stops.
             Assert.Equal("ok", other.Host.Write(PIXERA, 230, "Query"));
-            other.Host.WaitFor("value 30 240 30");
+            int answered = other.Host.WaitFor("value 30 240 30");
+            other.Pixera.Dispose();
+            other.Host.WaitFor("Exception when reading answer", answered);
+            other.StartPixera();
+            Assert.Equal("ok", other.Host.Write(PIXERA, 250, "Query"));
+            other.Host.WaitFor("value 30 260 95", answered);
         }
     }
 
