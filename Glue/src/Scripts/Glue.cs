@@ -674,14 +674,14 @@ namespace Custom
                         {
                             Cue cue = MapCue(cueHandle, this, (int) number);
 
-                            string cueNames = await mPixera.Request<string>("Pixera.Timelines.Cue.getName", new
+                            string cueName = await mPixera.Request<string>("Pixera.Timelines.Cue.getName", new
                             {
                                 handle = cueHandle,
                             });
 
-                            if (cueNames != cue.CueName)
+                            if (cueName != cue.CueName)
                             {
-                                cue.CueName = cueNames;
+                                cue.CueName = cueName;
                                 modified = true;
                             }
 
@@ -1135,13 +1135,11 @@ namespace Custom
                     {
                         if (CueName != null && CueName.Any())
                         {
-                            string name = CueName;
-                            Name = name;
+                            Name = CueName;
                         }
                         else
                         {
-                            string name = "Cue #" + CueIndex;
-                            Name = name;
+                            Name = "Cue #" + CueIndex;
                         }
                     }
 
@@ -2421,7 +2419,7 @@ namespace Custom
             bool modifiedZalneria = false;
             HashSet<ulong> oldHandles = new HashSet<ulong>(GetMappedTimelineKeys());
             var remoteTimelines = await mPixera.Request<IEnumerable<ulong>>("Pixera.Timelines.getTimelines", null);
-            System.Console.WriteLine("TIMELINES: " + (remoteTimelines).Count());
+            System.Console.WriteLine("TIMELINES: " + remoteTimelines.Count());
             foreach (ulong timelineHandle in remoteTimelines)
             {
                 oldHandles.Remove(timelineHandle);
@@ -2619,7 +2617,7 @@ namespace Custom
             if (gUsingNewAddressSheme)
             {
                 // Calculate address by number
-                wantedAddress = (ushort)((timeline.Address << 8 & (0x0F << 8)) | (number & VALUE_MASK) | CUE);
+                wantedAddress = (ushort)((timeline.Address << 8 & PUFFER_MASK) | (number & VALUE_MASK) | CUE);
             }
 
             Logger.Log(LogLevel.Debug, LOG_TAG, $"MappingCue {handle}");
@@ -3022,7 +3020,7 @@ namespace Custom
             string value = (string) args.Value;
             if (value != "")
             {
-                double? opacity = (double?) await mPixera.RequestOr<double?>("Pixera.Compound.getOpacityOnTimeline",
+                double? opacity = await mPixera.RequestOr<double?>("Pixera.Compound.getOpacityOnTimeline",
                     new
                     {
                         timeline = value,
@@ -3144,7 +3142,7 @@ namespace Custom
             string value = (string) args.Value;
             if (value != "")
             {
-                double? fps = (double?) await mPixera.RequestOr<double?>("Pixera.Compound.getFpsOfTimeline", new
+                double? fps = await mPixera.RequestOr<double?>("Pixera.Compound.getFpsOfTimeline", new
                 {
                     timeline = value,
                 }, null);
@@ -3179,7 +3177,7 @@ namespace Custom
             if (value != "")
             {
                 double? seconds =
-                    (double?) await mPixera.RequestOr<double?>("Pixera.Compound.getCurrentTimeOfTimelineInSeconds",
+                    await mPixera.RequestOr<double?>("Pixera.Compound.getCurrentTimeOfTimelineInSeconds",
                         new
                         {
                             timeline = value,
@@ -3283,7 +3281,7 @@ namespace Custom
                     Int32.TryParse(values[1], out clipIndex);
                 }
 
-                double? seconds = (double?) await mPixera.RequestOr<double?>(
+                double? seconds = await mPixera.RequestOr<double?>(
                     "Pixera.Compound.getClipDurationInSecondsWithIndex",
                     new
                     {
@@ -3336,7 +3334,7 @@ namespace Custom
                     Int32.TryParse(values[1], out clipIndex);
                 }
 
-                double? seconds = (double?) await mPixera.RequestOr<double?>(
+                double? seconds = await mPixera.RequestOr<double?>(
                     "Pixera.Compound.getClipTimeInSecondsWithIndex",
                     new
                     {
@@ -3364,7 +3362,7 @@ namespace Custom
                     Int32.TryParse(values[1], out clipIndex);
                 }
 
-                double? seconds = (double?) await mPixera.RequestOr<double?>(
+                double? seconds = await mPixera.RequestOr<double?>(
                     "Pixera.Compound.getClipEndTimeInSecondsWithIndex",
                     new
                     {
@@ -3384,7 +3382,7 @@ namespace Custom
             string value = (string) args.Value;
             if (value != "")
             {
-                double? seconds = (double?) await mPixera.RequestOr<double?>(
+                double? seconds = await mPixera.RequestOr<double?>(
                     "Pixera.Compound.getResourceDurationInSeconds",
                     new
                     {
@@ -3425,7 +3423,7 @@ namespace Custom
             string value = (string) args.Value;
             if (value != "")
             {
-                double? paramValue = (double?) await mPixera.RequestOr<double?>("Pixera.Compound.getParamValue",
+                double? paramValue = await mPixera.RequestOr<double?>("Pixera.Compound.getParamValue",
                     new
                     {
                         param = value,
