@@ -56,8 +56,7 @@ namespace WelviRex
             Logger.Log(LogLevel.Debug, LOG_TAG, "Attaching channel '" + Name + "':" + Address + " to Port '" + Parent.Name + "':" + Parent.Address + (doNotSetAddress ? " softly." : "."));
             if (mDatatype != null)
             {
-                var tType = (new LanraVik.ZalneriaDatatype((ZalneriaDatatypeKind)mDatatype.Value, false, false)).Datatype;
-                ZalneriaDll.add_channel_overrrideDatatype(mParent.Address, this.Address, Name, Unit, Min, Max, tType);
+                ZalneriaDll.add_channel_overrrideDatatype(mParent.Address, this.Address, Name, Unit, Min, Max, new LanraVik.ZalneriaDatatype((ZalneriaDatatypeKind)mDatatype.Value, false, false).Datatype);
             }
             else
                 ZalneriaDll.add_channel(mParent.Address, this.Address, Name, Unit, Min, Max);

@@ -101,12 +101,12 @@ namespace WelviRex
         ZalneriaDatatype Datatype { get; set; }
 
         /// <summary>
-        /// Gets or sets the type for zalneRia generator
+        /// Gets or sets the type for zalneria generator
         /// </summary>
         string Type { get; set; }
 
         /// <summary>
-        /// Gets or sets the description for zalneRia generator
+        /// Gets or sets the description for zalneria generator
         /// </summary>
         string Description { get; set; }
 

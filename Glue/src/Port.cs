@@ -17,7 +17,7 @@ namespace WelviRex
         bool mIsEvent;
 
         static ushort sNextPortAddress = 0xFF9B;
-        static uint mNextChannelAddress = 0xFFFFFF9B;
+        static uint sNextChannelAddress = 0xFFFFFF9B;
 
         public static ushort GetNextAddress()
         {
@@ -117,7 +117,7 @@ namespace WelviRex
 
         internal uint GetNextChannelAddress()
         {
-            return mNextChannelAddress--;
+            return sNextChannelAddress--;
         }
 
         public void Add(Port port)

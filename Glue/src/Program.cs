@@ -20,13 +20,13 @@ namespace WelviRex
             // Log unhandled exceptions as fatal.
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
-            var assembly = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location);
+            var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location);
             appDataPath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                    assembly.CompanyName,
+                    versionInfo.CompanyName,
                     "Pixera",
                     "Zalneria2",
-                    assembly.ProductName
+                    versionInfo.ProductName
                 );
 
 

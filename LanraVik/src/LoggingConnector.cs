@@ -25,7 +25,7 @@ namespace LanraVik
 
         public uint UID;                 //eindeutige ID
 
-        bool m = false;
+        bool mInternalLogging = false;
         System.Threading.Thread th;
 
         bool mSaveLogging = false;
@@ -169,8 +169,8 @@ namespace LanraVik
          */
         public bool EnableInternalLogging
         {
-            get { return m; }
-            set { m = value; }
+            get { return mInternalLogging; }
+            set { mInternalLogging = value; }
         }
         public bool EnableSaveLogging
         {
